@@ -24,7 +24,7 @@ void Listen(){
 while(!stopped){TcpClient client;try{client=listener.AcceptTcpClient();}catch(SocketException){if(stopped)break;continue;}catch(ObjectDisposedException){break;}
 // At most twelve connections are handled at once; extra ones are closed at once, and the counter
 // is released in finally whatever the outcome.
-if(Interlocked.Increment(ref workers)>12){Interlocked.Decrement(ref workers);client.Close();continue;}ThreadPool.QueueUserWorkItem(_=>{try{using(client){client.ReceiveTimeout=client.SendTimeout=3500;using(BufferedStream s=new BufferedStream(client.GetStream())){LocalRequest r=ReadRequest(s);if(r==null)Reply(s,"400 Bad Request","application/json","{}");else Dispatch(s,r);}}}catch(IOException){}catch(SocketException){}catch(ObjectDisposedException){}finally{Interlocked.Decrement(ref workers);}});}}
+if(Interlocked.Increment(ref workers)>12){Interlocked.Decrement(ref workers);client.Close();continue;}ThreadPool.QueueUserWorkItem(_=>{try{using(client){client.ReceiveTimeout=client.SendTimeout=3500;using(Stream s=client.GetStream()){LocalRequest r=ReadRequest(s);if(r==null)Reply(s,"400 Bad Request","application/json","{}");else Dispatch(s,r);}}}catch(IOException){}catch(SocketException){}catch(ObjectDisposedException){}finally{Interlocked.Decrement(ref workers);}});}}
 static LocalRequest ReadRequest(Stream input){
 byte[] buffer=new byte[16384];int size=0;Stopwatch timer=Stopwatch.StartNew();
 // Header bytes are read one at a time until a blank CRLF line, so no body byte is consumed here;
