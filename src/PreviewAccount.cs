@@ -22,7 +22,7 @@ bool annual=plan=="annual";o=new Order{Id=(++orders).ToString(CultureInfo.Invari
 internal Order TicketOrder(string ticket){lock(gate){KeyValuePair<string,Order> t;return tickets.TryGetValue(ticket,out t)&&!t.Value.Paid?t.Value:null;}}
 internal bool Confirm(string ticket){
 // A paid order extends the membership from the later of now and the current expiry.
-lock(gate){KeyValuePair<string,Order> t;if(!tickets.TryGetValue(ticket,out t)||t.Value.Paid)return false;Account a=accounts[t.Key];DateTime from=a.ExpiresUtc>DateTime.UtcNow?a.ExpiresUtc:DateTime.UtcNow;a.ExpiresUtc=t.Value.Plan=="annual"?from.AddYears(1):from.AddMonths(1);a.LastPaidPlan=t.Value.Plan;t.Value.Paid=true;return true;}
+lock(gate){KeyValuePair<string,Order> t;if(!tickets.TryGetValue(ticket,out t)||t.Value.Paid)return false;Account a=accounts[t.Key];DateTime now=DateTime.UtcNow,from=a.ExpiresUtc>now?a.ExpiresUtc:now;a.ExpiresUtc=t.Value.Plan=="annual"?from.AddYears(1):from.AddMonths(1);a.LastPaidPlan=t.Value.Plan;t.Value.Paid=true;return true;}
 }
 internal MembershipStatus Status(string token){lock(gate){Account a;accounts.TryGetValue(token,out a);DateTime now=DateTime.UtcNow,expires=a==null?DateTime.MinValue:a.ExpiresUtc;return new MembershipStatus{Active=expires>now,ExpiresUtc=expires,ServerUtc=now,LastPaidPlan=a==null?null:a.LastPaidPlan};}}
 public string GetOrCreateAccessCode(){lock(gate){return current??(current=RandomHex(32));}}
